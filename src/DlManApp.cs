@@ -2,12 +2,8 @@ using System;
 using System.Threading;
 using System.IO;
 using System.Windows.Forms;
-using FileACL;
 
 using DlManAppModel = System.IntPtr;
-using DlManModel = System.IntPtr;
-using CCC_Iconv = System.IntPtr;
-using DlManStatus = System.IntPtr;
 using System.Runtime.InteropServices;
 
 
@@ -310,7 +306,7 @@ public partial class DlManApp : IDisposable {
 	bool* result = (bool*)((byte*)progress_data + 4);
 	// Up to three attempts in all, 100 ms apart; after the third failure the loop stops with the
 	// false result left in the block.
-	while (!(*result = UpdateOnlineBookInstanceList(app_model, (DlManStatus)progress_data))) {
+	while (!(*result = UpdateOnlineBookInstanceList(app_model, progress_data))) {
 	    System.Threading.Thread.Sleep(100);
 	    if (++num_try > 2) {
 		break;
