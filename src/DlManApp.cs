@@ -44,12 +44,10 @@ public partial class DlManApp : IDisposable {
 	return app_model;
     }
     
-	[return: MarshalAs(UnmanagedType.U1)]
     public bool forceAppClose() {
 	return force_app_close_p;
     }
 
-	[return: MarshalAs(UnmanagedType.U1)]
     public bool recreateMainViewP() {
 	return recreate_main_view_p;
     }
@@ -113,12 +111,10 @@ public partial class DlManApp : IDisposable {
 
     }
 
-	[return: MarshalAs(UnmanagedType.U1)]
     public bool downloadZipAndUnzip(int index, IntPtr status) {
 	return DownloadZipAndUnzipInApp(app_model, index, status);
     }
 
-	[return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool removeTitles(int num, int* index) {	
 	// Stops at the first title that fails, so titles before it stay removed and those after it are
 	// not tried; num of zero returns true.
@@ -159,7 +155,6 @@ public partial class DlManApp : IDisposable {
     }
 
 
-	[return: MarshalAs(UnmanagedType.U1)]
     public bool showChangeUserView() {
 
 	dlman.ChangeUserView view = new dlman.ChangeUserView(this);
@@ -219,7 +214,7 @@ public partial class DlManApp : IDisposable {
 	sv.ShowDialog();
     }
 
-    public void showBookshelfSettingView(int bookshelf_index, [MarshalAs(UnmanagedType.U1)] bool real_p) {
+    public void showBookshelfSettingView(int bookshelf_index, bool real_p) {
 	if (!real_p) {
 	    new dlman.StudentBookshelfSettingView(this, bookshelf_index).ShowDialog();
 	} else {
@@ -352,7 +347,6 @@ public partial class DlManApp : IDisposable {
 	app.exportPortableDataThread();
     }
     
-	[return: MarshalAs(UnmanagedType.U1)]
     bool runCheckDataFolder() {
 
 	if (!CheckDataFolder(app_model)) {
@@ -444,7 +438,6 @@ public partial class DlManApp : IDisposable {
 
 
     
-	[return: MarshalAs(UnmanagedType.U1)]
     bool removeAdminSetting() {
 	return RemoveAdminSetting(this.app_model);
     }
@@ -455,7 +448,7 @@ public partial class DlManApp : IDisposable {
 
     #region IDisposable Members
 
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing) {
+    protected virtual void Dispose(bool disposing) {
         // The native model is released only on explicit disposal; without a finalizer, a DlManApp
         // never disposed keeps it.
         if (disposing) {
