@@ -210,7 +210,7 @@ public partial class DlManApp : IDisposable {
 	
 	dlman.StudentBookshelfSettingView sv = 
 	    new dlman.StudentBookshelfSettingView(this, -1);
-	(sv as Form).Text = "本だな作成";
+	sv.Text = "本だな作成";
 	sv.ShowDialog();
     }
 
@@ -234,7 +234,7 @@ public partial class DlManApp : IDisposable {
 
 	for (int i=0;i<100;i++) {
 	    app.progress_view.setProgressStep(i);
-	    System.Threading.Thread.Sleep(100);
+	    Thread.Sleep(100);
 	}
 
 	app.progress_view.progressFinished();
@@ -243,7 +243,7 @@ public partial class DlManApp : IDisposable {
     void testProgressThreadMethod() {
 	for (int i=0;i<100;i++) {
 	    progress_view.setProgressStep(i);
-	    System.Threading.Thread.Sleep(100);
+	    Thread.Sleep(100);
 	}
 
 	progress_view.progressFinished();
@@ -275,7 +275,7 @@ public partial class DlManApp : IDisposable {
 	// Up to three login attempts, 100 ms apart; login_result ends up holding the last attempt's
 	// outcome.
 	while (!(data->login_result = NetworkLoginInApp(app_model, Marshal.PtrToStringUni(data->login_url), Marshal.PtrToStringUni(data->hmac), data))) {
-	    System.Threading.Thread.Sleep(100);
+	    Thread.Sleep(100);
 
 	    if (++num_try > 2) {
 		break;
@@ -302,7 +302,7 @@ public partial class DlManApp : IDisposable {
 	// Up to three attempts in all, 100 ms apart; after the third failure the loop stops with the
 	// false result left in the block.
 	while (!(*result = UpdateOnlineBookInstanceList(app_model, progress_data))) {
-	    System.Threading.Thread.Sleep(100);
+	    Thread.Sleep(100);
 	    if (++num_try > 2) {
 		break;
 	    }
@@ -458,7 +458,7 @@ public partial class DlManApp : IDisposable {
 
     public void Dispose() {
         Dispose(true);
-        System.GC.SuppressFinalize(this);
+        GC.SuppressFinalize(this);
     }
     #endregion
 
