@@ -58,7 +58,6 @@ public partial class DlManApp : IDisposable {
 
 
     public void reset() {
-	string admin_dir;		
 	if (MessageBox.Show("初期化を行うと全ての利用者情報とダウンロード済みの" +
                             "\nデイジー教科書のデータが削除されます。" +
                             "\n初期化を行ってもよろしいですか？" +
@@ -71,10 +70,9 @@ public partial class DlManApp : IDisposable {
 	    return;
 	}
 	ResetDlManApp(app_model);
-	admin_dir = UTF8toS(AdminPathFromApp(app_model));
 	// After the reset, everyone gets full control over the admin folder, so every user's player
 	// can use the recreated data.
-	new FileACL.FileACL().SetPermissionEveryoneFullControlRecursive(admin_dir, false);
+	new FileACL.FileACL().SetPermissionEveryoneFullControlRecursive(UTF8toS(AdminPathFromApp(app_model)), false);
 
 	MessageBox.Show("初期化が完了しました。" + 
                     "\nOKボタンを押すとデイジーポッド５管理者用設定が終了しますので、" + 
@@ -89,24 +87,20 @@ public partial class DlManApp : IDisposable {
     }
 
     public void resetWithoutGui() {
-	string admin_dir;
 	ResetDlManApp(app_model);
-	admin_dir = UTF8toS(AdminPathFromApp(app_model));
-	new FileACL.FileACL().SetPermissionEveryoneFullControlRecursive(admin_dir, false);
+	new FileACL.FileACL().SetPermissionEveryoneFullControlRecursive(UTF8toS(AdminPathFromApp(app_model)), false);
 
 
     }
 
     public void setDbPath(string path) {
-	string data_path;
 	string file_name = Path.GetFileName(path);
 
         // Only a file that exists and is named exactly "data.dp5" (case-sensitive) is taken; its
         // folder is imported and any other path is ignored.
         if (File.Exists(path)
 	    && string.Equals(file_name, "data.dp5")) {
-	    data_path = Path.GetDirectoryName(path);
-	    ImportDpb(app_model, data_path);
+	    ImportDpb(app_model, Path.GetDirectoryName(path));
 	}
 
     }
